@@ -183,8 +183,10 @@ namespace Evrerel.Mqtt
                 {
                     _isConnected = false;
                     _logger.LogWarning("MQTT连接已断开，原因: {Reason}", e.Reason);
-                    // 如果不是主动断开，尝试重新连接
-                    if (e.Reason != MqttClientDisconnectReason.NormalDisconnection && !cancellationToken.IsCancellationRequested)
+                    // Reconnects whatever the reason: a broker that drops the link without a
+                    // DISCONNECT is reported as NormalDisconnection too. Stopping the service
+                    // cancels the token and ends the wait, so no new connection is made.
+                    if (!cancellationToken.IsCancellationRequested)
                     {
                         _logger.LogInformation("将在5秒后尝试重新连接...");
                         await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
