@@ -109,28 +109,6 @@ namespace Evrerel.Mqtt
             // and the service keeps running.
             await ConnectAsync(stoppingToken);
 
-
-            // Attaches only to the client the first connect produced. This handler reconnects
-            // after 5 seconds for any disconnect reason.
-            if (_mqttClient != null)
-            {
-                // 监听断开连接
-                _mqttClient.DisconnectedAsync += async e =>
-                {
-                    _isConnected = false;
-                    _logger.LogWarning("MQTT连接已断开，原因: {Reason}", e.Reason);
-                    if (!stoppingToken.IsCancellationRequested)
-                    {
-                        // If shutdown cancels the token during this wait, Task.Delay throws and
-                        // the reconnect is skipped.
-                        await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);
-                        await ConnectAsync(stoppingToken);
-                    }
-                };
-
-            }
-
-
             // 保持服务运行
             await Task.Delay(Timeout.Infinite, stoppingToken);
         }
