@@ -43,8 +43,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Start_ConnectsAndSubscribesEachTopic()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker, ("SubscribeTopics:1", "other/+"));
-            await host.StartAsync();
+            using var host = await TestApp.StartAsync(broker, ("SubscribeTopics:1", "other/+"));
 
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 2);
             Assert.Equal("service", Assert.Single(broker.Connects).ClientId);
@@ -58,8 +57,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Start_SendsCredentialsOnlyWithUserName_AndKeepsSessionOnlyWithExpiry(string? userName, string expiry, bool cleanSession, uint sentExpiry)
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker, ("UserName", userName), ("Password", "secret"), ("SessionExpiryInterval", expiry));
-            await host.StartAsync();
+            using var host = await TestApp.StartAsync(broker, ("UserName", userName), ("Password", "secret"), ("SessionExpiryInterval", expiry));
 
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
             var connect = Assert.Single(broker.Connects);
@@ -76,8 +74,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Qos_SubscriptionsAndPublishesUseConfiguredLevelOrAtLeastOnce(string qos, MqttQualityOfServiceLevel level)
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker, ("QOS", qos));
-            await host.StartAsync();
+            using var host = await TestApp.StartAsync(broker, ("QOS", qos));
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             await host.Publisher().PublishAsync("out/qos", "x");
@@ -91,9 +88,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Start_WithoutTopics_StaysConnected()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker, ("SubscribeTopics:0", null));
-            await host.StartAsync();
-            await TestBroker.UntilAsync(() => broker.Connects.Count == 1);
+            using var host = await TestApp.StartAsync(broker, ("SubscribeTopics:0", null));
 
             await host.Publisher().PublishAsync("out/x", "still here");
             await TestBroker.UntilAsync(() => broker.Published.Any(m => m.Topic == "out/x"));
@@ -106,8 +101,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Receive_HandsTopicAndPayloadToHandler()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker);
-            await host.StartAsync();
+            using var host = await TestApp.StartAsync(broker);
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             await broker.SendAsync("in/a", "hello");
@@ -119,8 +113,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Receive_AfterHandlerThrows_NextMessageStillArrives()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker);
-            await host.StartAsync();
+            using var host = await TestApp.StartAsync(broker);
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             await broker.SendAsync("in/a", "not json");
@@ -136,9 +129,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Publish_String_ReachesBroker()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker);
-            await host.StartAsync();
-            await TestBroker.UntilAsync(() => broker.Connects.Count == 1);
+            using var host = await TestApp.StartAsync(broker);
 
             await host.Publisher().PublishAsync("out/text", "hello");
             await TestBroker.UntilAsync(() => broker.Published.Any(m => m.Topic == "out/text" && m.ConvertPayloadToString() == "hello"));
@@ -149,9 +140,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Publish_Object_SendsJsonWithNamesAsWritten()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker);
-            await host.StartAsync();
-            await TestBroker.UntilAsync(() => broker.Connects.Count == 1);
+            using var host = await TestApp.StartAsync(broker);
 
             await host.Publisher().PublishAsync("out/json", new { Topic = "in/a", Count = 2 });
             await TestBroker.UntilAsync(() => broker.Published.Any(m => m.Topic == "out/json"));
@@ -163,9 +152,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Publish_WhileBrokerDown_ReturnsAndWorksAgainOnceBack()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker);
-            await host.StartAsync();
-            await TestBroker.UntilAsync(() => broker.Connects.Count == 1);
+            using var host = await TestApp.StartAsync(broker);
 
             await broker.StopAsync();
             await host.Publisher().PublishAsync("out/lost", "x");
@@ -180,8 +167,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Reconnect_AfterEachDropOfTheLink()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker);
-            await host.StartAsync();
+            using var host = await TestApp.StartAsync(broker);
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             for (int restart = 1; restart <= 2; restart++)
@@ -202,8 +188,7 @@ namespace Evrerel.Mqtt.Tests
         public async Task Stop_DisconnectsCleanlyAndDoesNotReconnect()
         {
             await using var broker = await TestBroker.StartAsync();
-            using var host = TestApp.Build(broker);
-            await host.StartAsync();
+            using var host = await TestApp.StartAsync(broker);
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             await host.StopAsync();

@@ -37,10 +37,11 @@ namespace Evrerel.Mqtt.Tests
     public static class TestApp
     {
         /// <summary>
-        /// Builds the host against the broker, client id "service", subscribed to "in/#". Each
-        /// setting overrides a key under MqttOption, and a null value removes it.
+        /// Builds and starts the host against the broker, client id "service", subscribed to
+        /// "in/#", and waits until the broker sees it connect. Each setting overrides a key under
+        /// MqttOption, and a null value removes it.
         /// </summary>
-        public static IHost Build(TestBroker broker, params (string Key, string? Value)[] settings)
+        public static async Task<IHost> StartAsync(TestBroker broker, params (string Key, string? Value)[] settings)
         {
             var values = new Dictionary<string, string?>
             {
@@ -64,7 +65,10 @@ namespace Evrerel.Mqtt.Tests
             builder.Configuration.AddInMemoryCollection(values);
             builder.Services.Configure<MqttOption>(builder.Configuration.GetSection("MqttOption"));
             builder.Services.AddEvrerelMqttService<RecordingHandler>();
-            return builder.Build();
+            var host = builder.Build();
+            await host.StartAsync();
+            await TestBroker.UntilAsync(() => broker.Connects.Count == 1);
+            return host;
         }
 
         public static RecordingHandler Handler(this IHost host) => (RecordingHandler)host.Services.GetRequiredService<IMessageHandler>();
