@@ -162,8 +162,9 @@ namespace Evrerel.Mqtt
                     _isConnected = false;
                     _logger.LogWarning("MQTT连接已断开，原因: {Reason}", e.Reason);
                     // Reconnects whatever the reason: a broker that drops the link without a
-                    // DISCONNECT is reported as NormalDisconnection too. Stopping the service
-                    // cancels the token and ends the wait, so no new connection is made.
+                    // DISCONNECT is reported as NormalDisconnection too. After a stop no new
+                    // connection is made: the cancelled token ends the wait, or ConnectAsync
+                    // meets the disposed lock.
                     if (!cancellationToken.IsCancellationRequested)
                     {
                         _logger.LogInformation("将在5秒后尝试重新连接...");
