@@ -153,6 +153,7 @@ namespace Evrerel.Mqtt.Tests
         {
             await using var broker = await TestBroker.StartAsync();
             using var host = await TestApp.StartAsync(broker);
+            await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             await broker.StopAsync();
             await host.Publisher().PublishAsync("out/lost", "x");
