@@ -5,6 +5,7 @@
  * broker is down, and reconnecting after each drop of the link.
  */
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -158,9 +159,18 @@ namespace Evrerel.Mqtt.Tests
             await broker.StopAsync();
             await host.Publisher().PublishAsync("out/lost", "x");
             await broker.RestartAsync();
-            await host.Publisher().PublishAsync("out/back", "y");
+            using var caller = new CancellationTokenSource();
+            await host.Publisher().PublishAsync("out/back", "y", caller.Token);
             await TestBroker.UntilAsync(() => broker.Published.Any(m => m.Topic == "out/back"));
             Assert.DoesNotContain(broker.Published, m => m.Topic == "out/lost");
+
+            // The client that this publish built reconnects after a drop even once the caller's
+            // token is cancelled.
+            caller.Cancel();
+            await Task.Delay(6000);
+            await broker.StopAsync();
+            await broker.RestartAsync();
+            await TestBroker.UntilAsync(() => broker.Connects.Count == 3, 15);
             await host.StopAsync();
         }
 

@@ -87,6 +87,11 @@ namespace Evrerel.Mqtt
         /// disconnect handler or PublishAsync.
         /// </summary>
         private readonly SemaphoreSlim _connectLock = new SemaphoreSlim(1, 1);
+        /// <summary>
+        /// The stoppingToken of ExecuteAsync, which ends the reconnects of every client, whichever
+        /// caller built it.
+        /// </summary>
+        private CancellationToken _stoppingToken;
 
         /// <summary>
         /// 构造函数
@@ -105,6 +110,7 @@ namespace Evrerel.Mqtt
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
+            _stoppingToken = stoppingToken;
             // ConnectAsync catches its own failures, so a broker that cannot be reached is logged
             // and the service keeps running.
             await ConnectAsync(stoppingToken);
@@ -162,14 +168,14 @@ namespace Evrerel.Mqtt
                     _isConnected = false;
                     _logger.LogWarning("MQTT连接已断开，原因: {Reason}", e.Reason);
                     // Reconnects whatever the reason: a broker that drops the link without a
-                    // DISCONNECT is reported as NormalDisconnection too. After a stop no new
-                    // connection is made: the cancelled token ends the wait, or ConnectAsync
-                    // meets the disposed lock.
-                    if (!cancellationToken.IsCancellationRequested)
+                    // DISCONNECT is reported as NormalDisconnection too. The service's stopping
+                    // token, not the token of the caller that built this client, ends the wait, so
+                    // no new connection is made after a stop.
+                    if (!_stoppingToken.IsCancellationRequested)
                     {
                         _logger.LogInformation("将在5秒后尝试重新连接...");
-                        await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
-                        await ConnectAsync(cancellationToken);
+                        await Task.Delay(TimeSpan.FromSeconds(5), _stoppingToken);
+                        await ConnectAsync(_stoppingToken);
                     }
                 };
 
