@@ -203,6 +203,7 @@ namespace Evrerel.Mqtt.Tests
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             await host.StopAsync();
+            await host.Publisher().PublishAsync("out/late", "z");
             await TestBroker.UntilAsync(() => broker.Disconnects.Count == 1);
             Assert.Equal(MqttClientDisconnectType.Clean, broker.Disconnects.Single().DisconnectType);
             await Task.Delay(6000);

@@ -4,7 +4,7 @@
  * snapshot, connects, subscribes and wires the receive and reconnect handlers. PublishAsync and
  * the disconnect handlers call ConnectAsync again when the link is down. The semaphore makes those
  * calls run one at a time. Incoming messages go to the registered IMessageHandler, and StopAsync
- * disconnects and disposes the client and the lock.
+ * disconnects and disposes the client. The lock is disposed with the service.
  */
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -130,6 +130,12 @@ namespace Evrerel.Mqtt
 
             try
             {
+                // After a stop no client is built, so none is left connected.
+                if (_stoppingToken.IsCancellationRequested)
+                {
+                    return;
+                }
+
                 // 检查是否已连接
                 if (_isConnected && _mqttClient?.IsConnected == true)
                 {
@@ -371,6 +377,9 @@ namespace Evrerel.Mqtt
         public override async Task StopAsync(CancellationToken cancellationToken)
         {
             _logger.LogInformation("正在停止MQTT服务...");
+            // base.StopAsync cancels stoppingToken, which ends the infinite delay in ExecuteAsync
+            // and the reconnects, before the client is disconnected.
+            await base.StopAsync(cancellationToken);
 
             // Disconnects only when the flag says connected. Otherwise the client is just
             // disposed.
@@ -392,10 +401,20 @@ namespace Evrerel.Mqtt
                 }
             }
 
-            _connectLock?.Dispose();
+            // Waits for a ConnectAsync that is still running, so the client it built is the one
+            // disposed. The lock stays usable for a publish that still waits on it.
+            await _connectLock.WaitAsync(cancellationToken);
             _mqttClient?.Dispose();
-            // base.StopAsync cancels stoppingToken, which ends the infinite delay in ExecuteAsync.
-            await base.StopAsync(cancellationToken);
+            _connectLock.Release();
+        }
+
+        /// <summary>
+        /// Disposes the lock with the service.
+        /// </summary>
+        public override void Dispose()
+        {
+            _connectLock?.Dispose();
+            base.Dispose();
         }
 
     }
