@@ -132,8 +132,10 @@ namespace Evrerel.Mqtt.Tests
             await using var broker = await TestBroker.StartAsync();
             using var host = await TestApp.StartAsync(broker);
 
+            await host.Publisher().PublishAsync("out/#", "not a topic");
             await host.Publisher().PublishAsync("out/text", "hello");
             await TestBroker.UntilAsync(() => broker.Published.Any(m => m.Topic == "out/text" && m.ConvertPayloadToString() == "hello"));
+            Assert.Single(broker.Connects);
             await host.StopAsync();
         }
 

@@ -352,11 +352,13 @@ namespace Evrerel.Mqtt
             }
             catch (Exception ex)
             {
-                // Clearing the flag makes the next publish go through ConnectAsync, which tears
-                // down and rebuilds the client. The exception is not rethrown.
+                // The flag is cleared only when the link is down, so the next publish goes
+                // through ConnectAsync. A failure on a live link, such as a topic with '#', keeps
+                // the client: rebuilding it from inside the message handler would wait on itself.
+                // The exception is not rethrown.
                 _logger.LogError(ex, "MQTT 发布消息失败: {Topic}", topic);
                 // 标记连接状态为未连接，触发重连
-                _isConnected = false;
+                _isConnected = _mqttClient?.IsConnected == true;
             }
         }
 
