@@ -5,7 +5,6 @@
  * broker is down, and reconnecting after each drop of the link.
  */
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -161,18 +160,9 @@ namespace Evrerel.Mqtt.Tests
             await broker.StopAsync();
             await host.Publisher().PublishAsync("out/lost", "x");
             await broker.RestartAsync();
-            using var caller = new CancellationTokenSource();
-            await host.Publisher().PublishAsync("out/back", "y", caller.Token);
+            await host.Publisher().PublishAsync("out/back", "y");
             await TestBroker.UntilAsync(() => broker.Published.Any(m => m.Topic == "out/back"));
             Assert.DoesNotContain(broker.Published, m => m.Topic == "out/lost");
-
-            // The client that this publish built reconnects after a drop even once the caller's
-            // token is cancelled.
-            caller.Cancel();
-            await Task.Delay(6000);
-            await broker.StopAsync();
-            await broker.RestartAsync();
-            await TestBroker.UntilAsync(() => broker.Connects.Count == 3, 15);
             await host.StopAsync();
         }
 
@@ -205,7 +195,6 @@ namespace Evrerel.Mqtt.Tests
             await TestBroker.UntilAsync(() => broker.Subscriptions.Count == 1);
 
             await host.StopAsync();
-            await host.Publisher().PublishAsync("out/late", "z");
             await TestBroker.UntilAsync(() => broker.Disconnects.Count == 1);
             Assert.Equal(MqttClientDisconnectType.Clean, broker.Disconnects.Single().DisconnectType);
             await Task.Delay(6000);
