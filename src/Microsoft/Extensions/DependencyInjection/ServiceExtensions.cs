@@ -3,7 +3,6 @@
  * publisher and the hosted service, and the application's message handler is added alongside it.
  */
 using System;
-using Microsoft.Extensions.DependencyInjection;
 using Evrerel.Mqtt;
 
 namespace Microsoft.Extensions.DependencyInjection
@@ -18,13 +17,13 @@ namespace Microsoft.Extensions.DependencyInjection
 
             // The same instance is resolved below for both IMqttPublisher and the hosted service,
             // so publishes use the running client.
-            services.AddSingleton<Evrerel.Mqtt.MqttService>();
+            services.AddSingleton<MqttService>();
 
             //注册 MQTT 发布器
-            services.AddSingleton<IMqttPublisher>(sp => sp.GetRequiredService<Evrerel.Mqtt.MqttService>());
+            services.AddSingleton<IMqttPublisher>(sp => sp.GetRequiredService<MqttService>());
 
             //后台服务
-            services.AddHostedService(sp => sp.GetRequiredService<Evrerel.Mqtt.MqttService>());
+            services.AddHostedService(sp => sp.GetRequiredService<MqttService>());
 
             return services;
         }
@@ -33,7 +32,7 @@ namespace Microsoft.Extensions.DependencyInjection
         /// Applies the configuration delegate to MqttOption and then performs the same
         /// registrations as the overload above.
         /// </summary>
-        public static IServiceCollection AddEvrerelMqttService<TMessageHandler>(this IServiceCollection services, Action<Evrerel.Mqtt.MqttOption> actionSettings)
+        public static IServiceCollection AddEvrerelMqttService<TMessageHandler>(this IServiceCollection services, Action<MqttOption> actionSettings)
             where TMessageHandler : class, IMessageHandler
         {
 
