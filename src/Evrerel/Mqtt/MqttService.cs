@@ -415,7 +415,7 @@ namespace Evrerel.Mqtt
         /// </summary>
         public override void Dispose()
         {
-            _connectLock?.Dispose();
+            _connectLock.Dispose();
             base.Dispose();
         }
 
